@@ -72,7 +72,7 @@ public sealed class ManagerTests : IDisposable
     {
         Credentials.Save(Email, Good);
         Open();
-        Until(() => Status.StartsWith("Bekleyen sipariş"));
+        Until(() => Status.StartsWith("Bekleyen sipariş") && Page.Contains("Oturum: " + Email));
     }
 
     T Field<T>(string name) => (T)typeof(Manager).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
@@ -99,7 +99,7 @@ public sealed class ManagerTests : IDisposable
         Assert.True(View.Visible && Field<Label>("status").Visible && Field<Label>("account").Visible);
         Click("Genel panel");
         Pump(1);
-        Assert.StartsWith("about:blank", Page);
+        Assert.Equal("", Page);
     }
 
     [Fact]
@@ -111,8 +111,7 @@ public sealed class ManagerTests : IDisposable
         Assert.False(dialog);
         Assert.Equal(Email, Account);
         Assert.StartsWith("Bekleyen sipariş: 2   |   İptal talebi: 1   |   Havale kontrolü: 1   |   Son kontrol: ", Status);
-        Until(() => Page.StartsWith(Base + "/admin/siparisler\r\n200 OK"));
-        Assert.Contains("Oturum: " + Email, Page);
+        Assert.StartsWith(Base + "/admin/siparisler\r\n200 OK", Page);
     }
 
     [Fact]
@@ -167,7 +166,6 @@ public sealed class ManagerTests : IDisposable
     public void RefreshReloadsThePage()
     {
         SignedIn();
-        Until(() => Page.Contains("Deniz Yılmaz"));
         Change("Deniz Yılmaz", "Deniz Kara");
         Click("Ekranı yenile");
         Until(() => Page.Contains("Deniz Kara"));
@@ -185,7 +183,7 @@ public sealed class ManagerTests : IDisposable
         File.WriteAllText(Data, "{");
         Until(() => Status.StartsWith("Bağlantı kurulamadı."));
         Change("\"Yonetici2026!\", \"admin\": true", "\"Yonetici2026!\", \"admin\": false");
-        Until(() => Status.StartsWith("Oturum sona erdi") && Page.StartsWith("about:blank"));
+        Until(() => Status.StartsWith("Oturum sona erdi") && Page == "");
         Assert.False(poll.Enabled);
     }
 
@@ -197,7 +195,7 @@ public sealed class ManagerTests : IDisposable
         Assert.Equal("Giriş yapılmadı", Account);
         Assert.Equal("Bu uygulamadaki oturum kapatıldı.", Status);
         Assert.Equal(0, Field<CookieContainer>("cookies").Count);
-        Until(() => Page.StartsWith("about:blank"));
+        Until(() => Page == "");
         Assert.Equal(Good, Credentials.Read().Password);
     }
 
@@ -218,7 +216,6 @@ public sealed class ManagerTests : IDisposable
     public void ViewKeepsPortalLinksSendsOthersToTheSystemBrowserAndBlocksTheRest()
     {
         SignedIn();
-        Until(() => Page.Contains("Dış bağlantı"));
         // Mono's shell execute opens no URL, so the hand-over to the system browser ends in this message.
         Follow("Dış bağlantı");
         Assert.Equal("Bağlantı açılamadı.", Status);

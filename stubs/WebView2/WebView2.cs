@@ -173,7 +173,7 @@ namespace Microsoft.Web.WebView2.Core
                 if (load != loads) return;
             }
             string text = WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(html, "<[^>]*>", " "), @"\s+", " ")).Trim();
-            view.Page.Text = uri + "\r\n" + status + "\r\n" + text;
+            view.Page.Text = uri == "about:blank" ? "" : uri + "\r\n" + status + "\r\n" + text;
             view.Links.Controls.Clear();
             foreach (Match link in Regex.Matches(html, "<a ([^>]*)>(.*?)</a>", RegexOptions.Singleline))
             {
