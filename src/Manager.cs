@@ -254,8 +254,7 @@ sealed class Manager : Form
         }
         using (var dialog = new LoginDialog(saved))
         {
-            EventHandler click = null;
-            click = async (s, e) =>
+            dialog.SignIn.Click += async (s, e) =>
             {
                 // Disabled during the await so a second click cannot start a parallel login.
                 dialog.SignIn.Enabled = false;
@@ -275,7 +274,6 @@ sealed class Manager : Form
                     dialog.SignIn.Enabled = true;
                 }
             };
-            dialog.SignIn.Click += click;
             if (dialog.ShowDialog(this) != DialogResult.OK) status.Text = "Giriş yapılmadı. Yeniden giriş düğmesini kullanabilirsiniz.";
         }
     }
