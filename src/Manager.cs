@@ -60,9 +60,9 @@ sealed class Manager : Form
         Button refresh = MakeButton("Ekranı yenile");
         refresh.Click += (s, e) => { if (authenticated) browser.Reload(); };
         navigation.Controls.Add(refresh);
-        Button other = MakeButton("Yeniden giriş");
-        other.Click += async (s, e) => await SignIn(false);
-        navigation.Controls.Add(other);
+        Button relogin = MakeButton("Yeniden giriş");
+        relogin.Click += async (s, e) => await SignIn(false);
+        navigation.Controls.Add(relogin);
         Button forget = MakeButton("Kaydedilen hesabı unut");
         // Saved credentials are removed before the session is closed.
         forget.Click += async (s, e) => { Credentials.Forget(); await Logout(); MessageBox.Show(this, "Kaydedilen giriş bilgileri kaldırıldı.", "VELDETRA"); };
